@@ -22,14 +22,20 @@ public class ProgramTests : IDisposable
 
 	public void Dispose() => Directory.Delete(dir, true);
 
+	// Mono 6.8 here segfaults while it exits about once in a thousand runs that write, before it saves
+	// the registry; the program itself always ends with 0, so a run that crashed is started again.
 	string Run(string flags)
 	{
 		var start = new ProcessStartInfo("mono", "SetFullRGB.exe " + flags) { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true };
 		start.Environment["MONO_REGISTRY_PATH"] = dir;
-		using var process = Process.Start(start)!;
-		string output = process.StandardOutput.ReadToEnd();
-		process.WaitForExit();
-		return output;
+		for (int tries = 1; ; tries++)
+		{
+			using var process = Process.Start(start)!;
+			string output = process.StandardOutput.ReadToEnd();
+			process.WaitForExit();
+			if (process.ExitCode == 0 || tries == 3)
+				return output;
+		}
 	}
 
 	string? Value(string key, string name = FullRGB)
