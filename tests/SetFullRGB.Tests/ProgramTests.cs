@@ -58,8 +58,9 @@ public class ProgramTests : IDisposable
 	{
 		Assert.Contains("(+) Added value to", Run(""));
 		Assert.Null(Value("0000"));
-		Assert.Single(new[] { Value("0001"), Value("0002") }, v => v == "int:1");
-		Assert.Single(new[] { Value("0001"), Value("0002") }, v => v == null);
+		var nvidia = new[] { Value("0001"), Value("0002") };
+		Assert.Single(nvidia, v => v == "int:1");
+		Assert.Single(nvidia, v => v == null);
 	}
 
 	[Fact]
